@@ -114,7 +114,7 @@ if ($env:PELVOMEX_RACKSIGHT_SILENT -ne '1') { Start-Process (Join-Path $installR
         setupStartInfo.EnvironmentVariables["PELVOMEX_RACKSIGHT_PAYLOAD"] = payload;
         setupStartInfo.EnvironmentVariables["PELVOMEX_RACKSIGHT_SILENT"] = silent ? "1" : "0";
         // The running executable is copied into the install folder as the setup copy.
-        setupStartInfo.EnvironmentVariables["PELVOMEX_SETUP_SOURCE"] = Process.GetCurrentProcess().MainModule.FileName;
+        setupStartInfo.EnvironmentVariables["PELVOMEX_SETUP_SOURCE"] = Assembly.GetExecutingAssembly().Location;
         setupStartInfo.EnvironmentVariables["PELVOMEX_SETUP_VERSION"] = "1.1.9";
         var launcherProcess = Process.Start(setupStartInfo);
         launcherProcess.WaitForExit();
