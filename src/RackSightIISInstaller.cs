@@ -24,7 +24,18 @@ internal class RackSightIISInstaller
                 Verb = "runas",
                 UseShellExecute = true
             };
-            var elevatedProcess = Process.Start(psi);
+            Process elevatedProcess;
+            try
+            {
+                elevatedProcess = Process.Start(psi);
+            }
+            catch (System.ComponentModel.Win32Exception e)
+            {
+                // Declining the elevation prompt makes the start fail with ERROR_CANCELLED; its
+                // code becomes the exit code, so callers see a failure instead of a crash.
+                Environment.ExitCode = e.NativeErrorCode;
+                return;
+            }
             elevatedProcess.WaitForExit();
             // The unelevated parent only forwards the elevated child's exit code, so callers see
             // the real result.
@@ -80,7 +91,7 @@ set ""INSTALL_ROOT=$installRoot""
 set ""START_MENU=$startMenu""
 if exist ""%START_MENU%"" rmdir /s /q ""%START_MENU%""
 reg delete ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PelvoMex RackSight IIS Server"" /f >nul 2>&1
-start """" /b cmd /c ""ping 127.0.0.1 -n 3 > nul & rmdir /s /q \""%INSTALL_ROOT%\""""
+start """" /b cmd /c ""ping 127.0.0.1 -n 3 > nul & rmdir /s /q ""%INSTALL_ROOT%""""
 ""@
 Set-Content $uninstaller $uninstallScript -Encoding ASCII
 $uninstallKey = 'HKLM:\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PelvoMex RackSight IIS Server'

@@ -29,7 +29,8 @@ silent_install() {
     cmp -s "$exe" "$app/RackSight-IIS-Setup.exe" &&
     has_lines "$app/Start-RackSight-IIS.cmd" 'set HOST=127.0.0.1' 'set PORT=3000' \
       "set RACKSIGHT_DATA_DIR=$root/ProgramData/PelvoMex/RackSight" 'node.exe server.js' &&
-    has_lines "$app/Uninstall.cmd" "set \"INSTALL_ROOT=$app\"" "set \"START_MENU=$menu\"" &&
+    has_lines "$app/Uninstall.cmd" "set \"INSTALL_ROOT=$app\"" "set \"START_MENU=$menu\"" \
+      'start "" /b cmd /c "ping 127.0.0.1 -n 3 > nul & rmdir /s /q "%INSTALL_ROOT%""' &&
     has_lines "$menu/RackSight IIS Installation Guide.lnk" "TargetPath=$app/docs/INSTALL-IIS.md" &&
     has_lines "$menu/Run RackSight Server.lnk" "TargetPath=$app/Start-RackSight-IIS.cmd" \
       "WorkingDirectory=$app" &&
