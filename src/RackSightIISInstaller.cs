@@ -127,9 +127,9 @@ if ($env:PELVOMEX_RACKSIGHT_SILENT -ne '1') { Start-Process (Join-Path $installR
         // The running executable is copied into the install folder as the setup copy.
         setupStartInfo.EnvironmentVariables["PELVOMEX_SETUP_SOURCE"] = Assembly.GetExecutingAssembly().Location;
         setupStartInfo.EnvironmentVariables["PELVOMEX_SETUP_VERSION"] = "1.1.9";
-        var launcherProcess = Process.Start(setupStartInfo);
-        launcherProcess.WaitForExit();
-        Environment.ExitCode = launcherProcess.ExitCode;
+        var setupProcess = Process.Start(setupStartInfo);
+        setupProcess.WaitForExit();
+        Environment.ExitCode = setupProcess.ExitCode;
         // The temp zip is removed only after PowerShell exits, since the script extracts from it;
         // a crash before this line leaves it behind.
         if (File.Exists(payload)) File.Delete(payload);
